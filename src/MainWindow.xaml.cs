@@ -239,6 +239,26 @@ namespace SolreRio
             }
         }
 
+        private void BtnConfiguracoes_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var configuracoes = new BackupSettingsWindow();
+                // Without an active company the window warns and closes itself in its constructor,
+                // and a closed window cannot be shown.
+                if (App.CurrentCompany == null) return;
+
+                configuracoes.Owner = this;
+                configuracoes.ShowDialog();
+                // The automatic sync switch may have changed, so the status line is repainted.
+                AtualizarStatusMonitor(NfeMonitorService.Instance.IsSyncing);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erro ao abrir as configurações: " + ex.Message, "Erro", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         private void BtnManual_Click(object sender, RoutedEventArgs e)
         {
             try

@@ -460,7 +460,7 @@ namespace SolreRio
         /// Searches only CurrentUser\My. Returns null on any failure or when no certificate
         /// matches.
         /// </summary>
-        private System.Security.Cryptography.X509Certificates.X509Certificate2? CarregarCertificadoPeloThumbprint(string thumbprint)
+        internal static System.Security.Cryptography.X509Certificates.X509Certificate2? CarregarCertificadoPeloThumbprint(string thumbprint)
         {
             if (string.IsNullOrEmpty(thumbprint)) return null;
 

@@ -125,11 +125,11 @@ namespace SolreRio.Services
 
                 if (App.IsEscritorio)
                 {
-                    await SincronizarEmpresasEscritorioAsync(token);
+                    await SincronizarEmpresasEscritorioAsync(token, isManual);
                 }
                 else
                 {
-                    await SincronizarEmpresaComumAsync(token);
+                    await SincronizarEmpresaComumAsync(token, isManual);
                 }
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace SolreRio.Services
             }
         }
 
-        private async Task SincronizarEmpresasEscritorioAsync(CancellationToken token)
+        private async Task SincronizarEmpresasEscritorioAsync(CancellationToken token, bool isManual)
         {
             string cnpjEscritorio = App.CnpjEscritorio;
             if (string.IsNullOrEmpty(cnpjEscritorio))
@@ -208,7 +208,7 @@ namespace SolreRio.Services
                     // it was explicitly switched off.
                     bool autoSync = DatabaseService.ObterParametroLocal(cnpjCliente, "Monitor_SincronismoAutomatico", "True")
                                                .Equals("True", StringComparison.OrdinalIgnoreCase);
-                    if (!autoSync)
+                    if (!autoSync && !isManual)
                         continue;
 
                     if (dist.AcessoCustom)
@@ -235,7 +235,7 @@ namespace SolreRio.Services
                     
                     bool autoSync = DatabaseService.ObterParametroLocal(cnpjCliente, "Monitor_SincronismoAutomatico", "True")
                                                .Equals("True", StringComparison.OrdinalIgnoreCase);
-                    if (!autoSync)
+                    if (!autoSync && !isManual)
                     {
                         Log($"[Cliente: {cnpjCliente}] Ignorado - Sincronização automática desativada para este cliente.");
                         continue;
@@ -309,7 +309,7 @@ namespace SolreRio.Services
             }
         }
 
-        private async Task SincronizarEmpresaComumAsync(CancellationToken token)
+        private async Task SincronizarEmpresaComumAsync(CancellationToken token, bool isManual)
         {
             var emp = App.CurrentCompany;
             if (emp == null) return;
@@ -320,7 +320,7 @@ namespace SolreRio.Services
 
             bool autoSync = DatabaseService.ObterParametroLocal(cnpjEmpresa, "Monitor_SincronismoAutomatico", "True")
                                        .Equals("True", StringComparison.OrdinalIgnoreCase);
-            if (!autoSync)
+            if (!autoSync && !isManual)
             {
                 Log($"[Empresa: {cnpjEmpresa}] Ignorado - Sincronização automática desativada nas configurações.");
                 return;
@@ -471,7 +471,7 @@ namespace SolreRio.Services
                 client.Timeout = TimeSpan.FromSeconds(120);
                 client.DefaultRequestHeaders.Add("User-Agent", "SolreRio/1.0");
 
-                string baseUrl = AppConfig.Instance.Ambiente == "Producao"
+                string baseUrl = !string.IsNullOrEmpty(AppConfig.Instance.NfeDistribuicaoDFeUrl) ? AppConfig.Instance.NfeDistribuicaoDFeUrl : AppConfig.Instance.Ambiente == "Producao"
                     ? "https://www1.nfe.fazenda.gov.br/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx"
                     : "https://hom1.nfe.fazenda.gov.br/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx";
 
@@ -836,7 +836,7 @@ namespace SolreRio.Services
                 string sufixo = AppConfig.Instance.Ambiente == "Producao" ? "" : "_homologacao";
                 string baseDir = Path.Combine(rootDir, cnpj + sufixo);
                 
-                string baseUrl = AppConfig.Instance.Ambiente == "Producao" 
+                string baseUrl = !string.IsNullOrEmpty(AppConfig.Instance.NfeDistribuicaoDFeUrl) ? AppConfig.Instance.NfeDistribuicaoDFeUrl : AppConfig.Instance.Ambiente == "Producao" 
                     ? "https://www1.nfe.fazenda.gov.br/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx"
                     : "https://hom1.nfe.fazenda.gov.br/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx";
 
@@ -1102,7 +1102,7 @@ namespace SolreRio.Services
                 string sufixo = AppConfig.Instance.Ambiente == "Producao" ? "" : "_homologacao";
                 string baseDir = Path.Combine(rootDir, cnpj + sufixo);
 
-                string baseUrl = AppConfig.Instance.Ambiente == "Producao" 
+                string baseUrl = !string.IsNullOrEmpty(AppConfig.Instance.AdnBaseUrl) ? AppConfig.Instance.AdnBaseUrl : AppConfig.Instance.Ambiente == "Producao" 
                     ? "https://adn.nfse.gov.br" 
                     : "https://adn.producaorestrita.nfse.gov.br";
 
@@ -1225,6 +1225,93 @@ namespace SolreRio.Services
                 Log($"[NFS-e: {cnpj}] Falha na consulta de NFS-e: {ex.Message}");
                 return 0;
             }
+        }
+
+        /// <summary>
+        /// Envia à SEFAZ (NFeRecepcaoEvento4) um evento de manifestação do destinatário para a nota,
+        /// assinado com o certificado informado. Com cStat 135 ou 136 a manifestação é gravada no
+        /// banco da empresa; qualquer outro cStat não altera nada e volta no resultado.
+        /// </summary>
+        public async Task<(bool Sucesso, string CStat, string XMotivo, string Protocolo)> ManifestarNfeAsync(string chaveAcesso, string cnpjEmpresa, X509Certificate2 certificado, int tpEvento, string justificativa = "")
+        {
+            // Descrição do evento (sem acentos, como o leiaute exige) e situação gravada no banco,
+            // com as mesmas palavras que a sincronização grava a partir do cSitConf.
+            (string descEvento, string situacao) = tpEvento switch
+            {
+                210200 => ("Confirmacao da Operacao", "Confirmada"),
+                210210 => ("Ciencia da Operacao", "Ciencia"),
+                210220 => ("Desconhecimento da Operacao", "Desconhecida"),
+                210240 => ("Operacao nao Realizada", "Nao Realizada"),
+                _ => throw new ArgumentException($"Tipo de evento de manifestação inválido: {tpEvento}.")
+            };
+
+            string tpAmb = AppConfig.Instance.Ambiente == "Producao" ? "1" : "2";
+            string cnpjLimpo = new string(cnpjEmpresa.Where(char.IsDigit).ToArray());
+            // Com e-CPF o autor do evento é o CPF do certificado, não o CNPJ da empresa.
+            string cpfCert = CertificadoHelper.ExtrairCpf(certificado);
+            string autor = !string.IsNullOrEmpty(cpfCert) ? $"<CPF>{cpfCert}</CPF>" : $"<CNPJ>{cnpjLimpo}</CNPJ>";
+            string xJust = tpEvento == 210240 ? $"<xJust>{System.Security.SecurityElement.Escape(justificativa.Trim())}</xJust>" : "";
+
+            string envEvento = $"<envEvento xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\"><idLote>{DateTime.Now:yyMMddHHmmssfff}</idLote>" +
+                $"<evento versao=\"1.00\"><infEvento Id=\"ID{tpEvento}{chaveAcesso}01\"><cOrgao>91</cOrgao><tpAmb>{tpAmb}</tpAmb>{autor}<chNFe>{chaveAcesso}</chNFe>" +
+                $"<dhEvento>{DateTime.Now:yyyy-MM-ddTHH:mm:sszzz}</dhEvento><tpEvento>{tpEvento}</tpEvento><nSeqEvento>1</nSeqEvento><verEvento>1.00</verEvento>" +
+                $"<detEvento versao=\"1.00\"><descEvento>{descEvento}</descEvento>{xJust}</detEvento></infEvento></evento></envEvento>";
+            string envEventoAssinado = AssinadorDigital.Assinar(envEvento, "infEvento", certificado);
+
+            string soapBody = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap12:Envelope xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\"><soap12:Body>" +
+                $"<nfeDadosMsg xmlns=\"http://www.portalfiscal.inf.br/nfe/wsdl/NFeRecepcaoEvento4\">{envEventoAssinado}</nfeDadosMsg></soap12:Body></soap12:Envelope>";
+
+            string url = !string.IsNullOrEmpty(AppConfig.Instance.NfeRecepcaoEventoUrl) ? AppConfig.Instance.NfeRecepcaoEventoUrl : AppConfig.Instance.Ambiente == "Producao"
+                ? "https://www.nfe.fazenda.gov.br/NFeRecepcaoEvento4/NFeRecepcaoEvento4.asmx"
+                : "https://hom1.nfe.fazenda.gov.br/NFeRecepcaoEvento4/NFeRecepcaoEvento4.asmx";
+
+            // Mesmo cliente das consultas de distribuição: TLS conforme o tipo de chave e o
+            // certificado com sua cadeia apresentados no handshake.
+            var handler = new HttpClientHandler
+            {
+                SslProtocols = EhCertificadoHardware(certificado) ? SslProtocols.Tls12 : (SslProtocols.Tls12 | SslProtocols.Tls13),
+                ClientCertificateOptions = ClientCertificateOption.Manual,
+                CheckCertificateRevocationList = false
+            };
+            handler.ClientCertificates.Add(certificado);
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.Build(certificado);
+                for (int i = 1; i < chain.ChainElements.Count; i++)
+                    handler.ClientCertificates.Add(chain.ChainElements[i].Certificate);
+            }
+
+            using var client = new HttpClient(handler);
+            client.DefaultRequestVersion = HttpVersion.Version11;
+            client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionExact;
+            client.Timeout = TimeSpan.FromSeconds(120);
+            client.DefaultRequestHeaders.Add("User-Agent", "SolreRio/1.0");
+
+            var content = new StringContent(soapBody, Encoding.UTF8, "application/soap+xml");
+            content.Headers.ContentType!.Parameters.Add(new System.Net.Http.Headers.NameValueHeaderValue("action", "\"http://www.portalfiscal.inf.br/nfe/wsdl/NFeRecepcaoEvento4/nfeRecepcaoEvento\""));
+
+            var response = await client.PostAsync(url, content);
+            if (!response.IsSuccessStatusCode)
+                throw new Exception($"Erro HTTP da SEFAZ: {(int)response.StatusCode}");
+
+            var retDoc = new XmlDocument { XmlResolver = null };
+            retDoc.LoadXml(await response.Content.ReadAsStringAsync());
+            // O resultado do evento vem em retEvento; sem ele, vale o cStat do lote.
+            XmlNode? retEvento = retDoc.GetElementsByTagName("retEvento")[0] ?? retDoc.DocumentElement;
+            string cStat = GetNodeText(retEvento, "cStat", "");
+            string xMotivo = GetNodeText(retEvento, "xMotivo", "");
+            string nProt = GetNodeText(retEvento, "nProt", "");
+
+            if (cStat == "135" || cStat == "136")
+            {
+                DatabaseService.AtualizarManifestacaoNota(chaveAcesso, cnpjEmpresa, situacao, tpEvento, nProt, GetNodeText(retEvento, "dhRegEvento", ""));
+                Log($"[NF-e: {cnpjLimpo}] Manifestação {tpEvento} registrada para a nota {chaveAcesso}. Protocolo {nProt}.");
+                return (true, cStat, xMotivo, nProt);
+            }
+
+            Log($"[NF-e: {cnpjLimpo}] Manifestação {tpEvento} rejeitada para a nota {chaveAcesso}. cStat {cStat}: {xMotivo}");
+            return (false, cStat, xMotivo, nProt);
         }
 
         /// <summary>

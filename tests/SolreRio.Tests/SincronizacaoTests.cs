@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using SolreRio.Models;
+using SolreRio.Services;
+using Xunit;
+
+namespace SolreRio.Tests
+{
+    public class SincronizacaoTests : IDisposable
+    {
+        private static readonly DateTime Inicio = new DateTime(2025, 1, 1);
+        private static readonly DateTime Fim = new DateTime(2025, 12, 31);
+
+        public SincronizacaoTests() => Apoio.UsarCulturaPtBr();
+
+        public void Dispose()
+        {
+            App.CurrentCompany = null!;
+            App.IsEscritorio = false;
+            App.CnpjEscritorio = null!;
+            App.EmpresasEscritorio = null!;
+        }
+
+        /// <summary>Remove os downloads de execuções anteriores (ficam na pasta do aplicativo).</summary>
+        private static void LimparDownloads(params string[] cnpjs)
+        {
+            foreach (string cnpj in cnpjs)
+                foreach (string raiz in new[] { "Downloads_NFe", "Downloads_NFSe" })
+                {
+                    string pasta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, raiz, cnpj);
+                    if (Directory.Exists(pasta)) Directory.Delete(pasta, true);
+                }
+        }
+
+        [Fact]
+        public async Task SincronizacaoManualBaixaNfeENfseDaEmpresaERespeitaOIntervaloDaSefaz()
+        {
+            const string empresa = "66777888000181", fornecedor = "77888999000181", cliente = "12131415000183";
+            LimparDownloads(empresa);
+            await using var servidor = await ServidorDeTeste.IniciarAsync();
+            using var certificado = new CertificadoInstalado("EMPRESA SYNC LTDA:" + empresa);
+            DatabaseService.Initialize(empresa);
+            DatabaseService.SalvarParametroLocal(empresa, "Monitor_CertificadoThumbprint", certificado.Certificado.Thumbprint);
+            App.CurrentCompany = new EscritorioEmpresaDto { Cnpj = empresa, RazaoSocial = "EMPRESA SYNC LTDA", AcessoCustom = true };
+
+            string emitida = DocumentosFiscais.ChaveNfe(empresa, 101), recebida = DocumentosFiscais.ChaveNfe(fornecedor, 7);
+            servidor.Gravar("nfe", empresa, "01.xml", DocumentosFiscais.NfeProc(emitida, empresa, "EMPRESA SYNC LTDA", cliente, "CLIENTE FINAL SA", "1500.00", ("P1", "Parafuso", "10.0000", "150.0000000000", "1500.00")));
+            servidor.Gravar("nfe", empresa, "02.xml", DocumentosFiscais.ResNfe(recebida, fornecedor, "FORNECEDOR DE PECAS LTDA", "250.75"));
+            servidor.Gravar("nfe", empresa, "03.xml", DocumentosFiscais.CancelamentoNfe(emitida, empresa));
+            string prestada = DocumentosFiscais.ChaveNfse(empresa, 55), tomada = DocumentosFiscais.ChaveNfse(fornecedor, 9), substituida = DocumentosFiscais.ChaveNfse(fornecedor, 8);
+            servidor.Gravar("nfse", empresa, "01.xml", DocumentosFiscais.Nfse(prestada, empresa, "EMPRESA SYNC LTDA", cliente, "CLIENTE FINAL SA", "800.00"));
+            servidor.Gravar("nfse", empresa, "02.xml", DocumentosFiscais.Nfse(tomada, fornecedor, "FORNECEDOR DE PECAS LTDA", empresa, "EMPRESA SYNC LTDA", "300.00", substituida));
+            servidor.Gravar("nfse", empresa, "03.xml", DocumentosFiscais.CancelamentoNfse(prestada, empresa));
+
+            await NfeMonitorService.Instance.SincronizarNotasManualAsync();
+
+            var nfe = DatabaseService.ListarNfeNotasLocais(empresa, Inicio, Fim, true, true).ToDictionary(n => n.ChaveAcesso);
+            Assert.Equal(2, nfe.Count);
+            Assert.Equal(("Saída", "Cancelado", true), (nfe[emitida].Tipo, nfe[emitida].Status, nfe[emitida].TemXmlCompleto));
+            Assert.Equal("CLIENTE FINAL SA", nfe[emitida].RazaoSocial);
+            Assert.Equal(("Entrada", "Concluído", false), (nfe[recebida].Tipo, nfe[recebida].Status, nfe[recebida].TemXmlCompleto));
+            Assert.Equal(250.75m.ToString("C2"), nfe[recebida].Valor);
+            string pastaNfe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", empresa);
+            Assert.Equal(Path.Combine(pastaNfe, "Saída", "XML", emitida + ".xml"), nfe[emitida].CaminhoXml);
+            Assert.True(File.Exists(nfe[emitida].CaminhoXml));
+            Assert.True(File.Exists(Path.Combine(pastaNfe, "Entrada", "XML", recebida + ".xml")));
+
+            var nfse = DatabaseService.ListarNotasLocais(empresa, Inicio, Fim, true, true).ToDictionary(n => n.ChaveAcesso);
+            Assert.Equal(2, nfse.Count);
+            Assert.Equal(("Prestados", "Cancelado"), (nfse[prestada].Tipo, nfse[prestada].Status));
+            Assert.Equal(("Tomados", "Concluído", substituida), (nfse[tomada].Tipo, nfse[tomada].Status, nfse[tomada].NotaSubstituida));
+            Assert.True(File.Exists(nfse[tomada].CaminhoXml));
+
+            // Uma nota nova na SEFAZ não é buscada de novo antes de uma hora da última consulta.
+            servidor.Gravar("nfe", empresa, "04.xml", DocumentosFiscais.ResNfe(DocumentosFiscais.ChaveNfe(fornecedor, 8), fornecedor, "FORNECEDOR DE PECAS LTDA", "10.00"));
+            await NfeMonitorService.Instance.SincronizarNotasManualAsync();
+            Assert.Equal(2, DatabaseService.ListarNfeNotasLocais(empresa, Inicio, Fim, true, true).Count);
+        }
+
+        [Fact]
+        public async Task EscritorioComECpfConsultaPeloCpfEArquivaCadaNotaNoSeuCliente()
+        {
+            const string escritorio = "13141516000106", clienteA = "99000111000165", clienteB = "10111213000144", terceiro = "77888999000181", cpf = "98765432100";
+            LimparDownloads(clienteA, clienteB);
+            await using var servidor = await ServidorDeTeste.IniciarAsync();
+            using var certificado = new CertificadoInstalado("CONTADOR RESPONSAVEL:" + cpf);
+            DatabaseService.Initialize(escritorio);
+            DatabaseService.SalvarParametroLocal(escritorio, "Monitor_CertificadoThumbprint", certificado.Certificado.Thumbprint);
+            App.IsEscritorio = true;
+            App.CnpjEscritorio = escritorio;
+            App.EmpresasEscritorio = new List<EscritorioEmpresaDto>
+            {
+                new EscritorioEmpresaDto { Cnpj = clienteA, RazaoSocial = "CLIENTE UM LTDA", AcessoCustom = true },
+                new EscritorioEmpresaDto { Cnpj = clienteB, RazaoSocial = "CLIENTE DOIS LTDA", AcessoCustom = true },
+            };
+
+            string vendaA = DocumentosFiscais.ChaveNfe(clienteA, 1), compraB = DocumentosFiscais.ChaveNfe(terceiro, 2), semCliente = DocumentosFiscais.ChaveNfe(terceiro, 3);
+            servidor.Gravar("nfe", cpf, "01.xml", DocumentosFiscais.NfeProc(vendaA, clienteA, "CLIENTE UM LTDA", "12131415000183", "CONSUMIDOR SA", "99.90", ("A1", "Caneta", "1.0000", "99.9000000000", "99.90")));
+            servidor.Gravar("nfe", cpf, "02.xml", DocumentosFiscais.NfeProc(compraB, terceiro, "DISTRIBUIDORA LTDA", clienteB, "CLIENTE DOIS LTDA", "45.00", ("B1", "Papel", "5.0000", "9.0000000000", "45.00")));
+            servidor.Gravar("nfe", cpf, "03.xml", DocumentosFiscais.NfeProc(semCliente, terceiro, "DISTRIBUIDORA LTDA", "12131415000183", "CONSUMIDOR SA", "5.00", ("C1", "Clipe", "1.0000", "5.0000000000", "5.00")));
+
+            await NfeMonitorService.Instance.SincronizarNotasManualAsync();
+
+            var notasA = DatabaseService.ListarNfeNotasLocais(clienteA, Inicio, Fim, true, true);
+            var notasB = DatabaseService.ListarNfeNotasLocais(clienteB, Inicio, Fim, true, true);
+            Assert.Equal((vendaA, "Saída"), (notasA.Single().ChaveAcesso, notasA.Single().Tipo));
+            Assert.Equal((compraB, "Entrada"), (notasB.Single().ChaveAcesso, notasB.Single().Tipo));
+            Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", clienteA, "Saída", "XML", vendaA + ".xml")));
+            Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", clienteB, "Entrada", "XML", compraB + ".xml")));
+        }
+    }
+}

@@ -135,8 +135,8 @@ namespace SolreRio
         }
 
         /// <summary>
-        /// Manual queries are locked while automatic sync is on: two callers consulting the SEFAZ
-        /// for the same CNPJ lead to Rejeição 656 (consumo indevido) and a temporary block.
+        /// Handler of the monitor event; the NFS-e window follows the same rule through
+        /// AtualizarBotaoConsultar.
         /// </summary>
         private void AtualizarStatusMonitor(bool sincronizando)
         {
@@ -148,32 +148,50 @@ namespace SolreRio
                 return;
             }
 
+            AtualizarBotaoConsultar(btnConsultar, "Consultar SEFAZ", _cnpj, sincronizando);
+        }
+
+        /// <summary>
+        /// Manual queries are locked while automatic sync is on: two callers consulting the SEFAZ
+        /// for the same CNPJ lead to Rejeição 656 (consumo indevido) and a temporary block.
+        /// </summary>
+        internal static void AtualizarBotaoConsultar(Button botao, string rotulo, string cnpj, bool sincronizando)
+        {
             if (sincronizando)
             {
-                btnConsultar.IsEnabled = false;
-                btnConsultar.Opacity = 0.6;
-                btnConsultar.Content = "⏳ SINCRONIZANDO...";
-                btnConsultar.ToolTip = "Sincronização de notas em andamento.";
+                botao.IsEnabled = false;
+                botao.Opacity = 0.6;
+                botao.Content = "⏳ SINCRONIZANDO...";
+                botao.ToolTip = "Sincronização de notas em andamento.";
                 return;
             }
 
             // Read from the database each time, so a change made in Configurações is picked up.
             // A missing parameter counts as enabled.
-            bool autoAtivo = DatabaseService.ObterParametroLocal(_cnpj, "Monitor_SincronismoAutomatico", "True").Equals("True", StringComparison.OrdinalIgnoreCase);
+            bool autoAtivo = DatabaseService.ObterParametroLocal(cnpj, "Monitor_SincronismoAutomatico", "True").Equals("True", StringComparison.OrdinalIgnoreCase);
 
-            btnConsultar.IsEnabled = !autoAtivo;
-            btnConsultar.Opacity = autoAtivo ? 0.5 : 1.0;
-            btnConsultar.Content = "Consultar SEFAZ";
-            btnConsultar.ToolTip = autoAtivo
-                ? "O sincronismo automático está ativo. Para consultar a SEFAZ manualmente, desative-o em Configurações (evita a Rejeição 656 - consumo indevido)."
+            botao.IsEnabled = !autoAtivo;
+            botao.Opacity = autoAtivo ? 0.5 : 1.0;
+            botao.Content = rotulo;
+            botao.ToolTip = autoAtivo
+                ? "O sincronismo automático está ativo. Para consultar manualmente, desative-o em Configurações (evita a Rejeição 656 - consumo indevido)."
                 : null;
         }
 
         private void BtnGerarPdf_Click(object sender, RoutedEventArgs e)
         {
+            GerarPdfDaNota(dgNotas.SelectedItem, "DANFE", DanfeNfeGenerator.GerarDanfePdf);
+        }
+
+        /// <summary>
+        /// Saves the PDF of the selected note (DANFE or DANFSe) where the user chooses and offers
+        /// to open it.
+        /// </summary>
+        internal static void GerarPdfDaNota(object? selecionada, string documento, Action<string, string> gerar)
+        {
             try
             {
-                if (dgNotas.SelectedItem is not NotaFiscalModel nota)
+                if (selecionada is not NotaFiscalModel nota)
                 {
                     MessageBox.Show("Selecione uma nota na lista.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -187,8 +205,8 @@ namespace SolreRio
 
                 var saveFileDialog = new Microsoft.Win32.SaveFileDialog
                 {
-                    Title = "Salvar DANFE em PDF",
-                    FileName = $"DANFE_{nota.ChaveAcesso}.pdf",
+                    Title = $"Salvar {documento} em PDF",
+                    FileName = $"{documento}_{nota.ChaveAcesso}.pdf",
                     DefaultExt = ".pdf",
                     Filter = "Arquivo PDF (*.pdf)|*.pdf"
                 };
@@ -201,20 +219,20 @@ namespace SolreRio
                     Mouse.OverrideCursor = Cursors.Wait;
                     try
                     {
-                        DanfeNfeGenerator.GerarDanfePdf(nota.CaminhoXml, caminhoDestino);
+                        gerar(nota.CaminhoXml, caminhoDestino);
                     }
                     finally
                     {
                         Mouse.OverrideCursor = null;
                     }
 
-                    OferecerAbrirArquivo(caminhoDestino, "DANFE gerado com sucesso!", "DANFE Gerado");
+                    OferecerAbrirArquivo(caminhoDestino, $"{documento} gerado com sucesso!", $"{documento} Gerado");
                 }
             }
             catch (Exception ex)
             {
                 Mouse.OverrideCursor = null;
-                MessageBox.Show("Erro ao gerar o DANFE:\n" + ex.Message, "Erro na Geração do PDF", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show($"Erro ao gerar o {documento}:\n" + ex.Message, "Erro na Geração do PDF", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

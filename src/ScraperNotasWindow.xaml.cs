@@ -122,10 +122,6 @@ namespace SolreRio
             }
         }
 
-        /// <summary>
-        /// Manual queries are locked while automatic sync is on. The same sync also consults the
-        /// SEFAZ, where two callers for the same CNPJ lead to Rejeição 656 (consumo indevido).
-        /// </summary>
         private void AtualizarStatusMonitor(bool sincronizando)
         {
             // The sync event may be raised off the UI thread, so the call is re-queued on the
@@ -136,74 +132,13 @@ namespace SolreRio
                 return;
             }
 
-            if (sincronizando)
-            {
-                btnConsultar.IsEnabled = false;
-                btnConsultar.Opacity = 0.6;
-                btnConsultar.Content = "⏳ SINCRONIZANDO...";
-                btnConsultar.ToolTip = "Sincronização de notas em andamento.";
-                return;
-            }
-
-            // Read from the database each time, so a change made in Configurações is picked up.
-            // A missing parameter counts as enabled.
-            bool autoAtivo = DatabaseService.ObterParametroLocal(_cnpj, "Monitor_SincronismoAutomatico", "True").Equals("True", StringComparison.OrdinalIgnoreCase);
-
-            btnConsultar.IsEnabled = !autoAtivo;
-            btnConsultar.Opacity = autoAtivo ? 0.5 : 1.0;
-            btnConsultar.Content = "Consultar API (ADN)";
-            btnConsultar.ToolTip = autoAtivo
-                ? "O sincronismo automático está ativo. Para consultar a API (ADN) manualmente, desative-o em Configurações (evita a Rejeição 656 - consumo indevido)."
-                : null;
+            // The same sync also consults the SEFAZ, so the NF-e window's lock applies here too.
+            ScraperNfeWindow.AtualizarBotaoConsultar(btnConsultar, "Consultar API (ADN)", _cnpj, sincronizando);
         }
 
         private void BtnGerarPdf_Click(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                if (dgNotas.SelectedItem is not NotaFiscalModel nota)
-                {
-                    MessageBox.Show("Selecione uma nota na lista.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                if (string.IsNullOrEmpty(nota.CaminhoXml) || !File.Exists(nota.CaminhoXml))
-                {
-                    MessageBox.Show("O arquivo XML desta nota não foi encontrado no computador.", "XML não encontrado", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                var saveFileDialog = new Microsoft.Win32.SaveFileDialog
-                {
-                    Title = "Salvar DANFSe em PDF",
-                    FileName = $"DANFSe_{nota.ChaveAcesso}.pdf",
-                    DefaultExt = ".pdf",
-                    Filter = "Arquivo PDF (*.pdf)|*.pdf"
-                };
-
-                if (saveFileDialog.ShowDialog() == true)
-                {
-                    string caminhoDestino = saveFileDialog.FileName;
-                    // The wait cursor is restored in finally, so a generation error does not leave
-                    // it stuck.
-                    Mouse.OverrideCursor = Cursors.Wait;
-                    try
-                    {
-                        DanfseGenerator.GerarDanfsePdf(nota.CaminhoXml, caminhoDestino);
-                    }
-                    finally
-                    {
-                        Mouse.OverrideCursor = null;
-                    }
-
-                    ScraperNfeWindow.OferecerAbrirArquivo(caminhoDestino, "DANFSe gerado com sucesso!", "DANFSe Gerado");
-                }
-            }
-            catch (Exception ex)
-            {
-                Mouse.OverrideCursor = null;
-                MessageBox.Show("Erro ao gerar o DANFSe:\n" + ex.Message, "Erro na Geração do PDF", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
+            ScraperNfeWindow.GerarPdfDaNota(dgNotas.SelectedItem, "DANFSe", DanfseGenerator.GerarDanfsePdf);
         }
 
         /// <summary>

@@ -44,6 +44,8 @@ namespace SolreRio.Tests
             using var certificado = new CertificadoInstalado("EMPRESA SYNC LTDA:" + empresa);
             DatabaseService.Initialize(empresa);
             DatabaseService.SalvarParametroLocal(empresa, "Monitor_CertificadoThumbprint", certificado.Certificado.Thumbprint);
+            // A consulta manual das janelas só fica liberada com o sincronismo automático desligado.
+            DatabaseService.SalvarParametroLocal(empresa, "Monitor_SincronismoAutomatico", "False");
             App.CurrentCompany = new EscritorioEmpresaDto { Cnpj = empresa, RazaoSocial = "EMPRESA SYNC LTDA", AcessoCustom = true };
 
             string emitida = DocumentosFiscais.ChaveNfe(empresa, 101), recebida = DocumentosFiscais.ChaveNfe(fornecedor, 7);

@@ -1,9 +1,9 @@
 // Stands in for SEFAZ's NFeRecepcaoEvento4 web service (registration of the recipient's
 // manifestação / acknowledgement events on an NF-e). It is a stand-in used by the tests and for
 // trying the app by hand: it checks each event's XML signature, looks the key up among the NF-e
-// documents under {dados}/nfe/ (re-read on every request) and keeps registered events in memory.
+// documents under {dados}/nfe/ (re-read on every request) and registers the event under a new
+// protocol number.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -26,8 +26,6 @@ namespace Servidores
 
         public static void Mapear(WebApplication app, string dados)
         {
-            var registrados = new ConcurrentQueue<(string ChNFe, string TpEvento, string NProt, string Xml)>();
-
             app.MapPost("/NFeRecepcaoEvento4/NFeRecepcaoEvento4.asmx", async (HttpRequest req) =>
             {
                 XmlDocument doc;
@@ -68,7 +66,6 @@ namespace Servidores
                         (cStat, xMotivo) = ("135", "Evento registrado e vinculado a NF-e");
                         nProt = "891" + Interlocked.Increment(ref _protocolos).ToString("D12", CultureInfo.InvariantCulture);
                         dhReg = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
-                        registrados.Enqueue((chNFe, Campo("tpEvento"), nProt, evento.OuterXml));
                     }
 
                     retornos.Add(new XElement(n + "retEvento", new XAttribute("versao", "1.00"),

@@ -30,8 +30,8 @@ namespace SolreRio.Services
             XmlNode? No(string localName)
             {
                 // Matching on local-name() finds the element whatever namespace prefix or default
-                // namespace the file uses. The first match in document order wins, so when a name
-                // occurs more than once the earliest occurrence is the one shown.
+                // namespace the file uses. The first match in document order wins; the two valores
+                // of the national layout are told apart below by their parent.
                 return doc.SelectSingleNode("//*[local-name()='" + localName + "']");
             }
 
@@ -183,7 +183,11 @@ namespace SolreRio.Services
                 xDescServ = ObterTexto(cServNode, "xDescServ", "---");
             }
 
-            XmlNode? valoresNode = No("valores");
+            // In the national layout infNFSe carries the computed values (vBC, pAliqAplic, vISSQN,
+            // vLiq) before the DPS, whose own valores holds what the provider declared. A note
+            // with a single valores reads everything from it.
+            XmlNode? valoresCalculadosNode = No("valores");
+            XmlNode? valoresNode = ObterNoFilho(No("infDPS"), "valores") ?? valoresCalculadosNode;
             string vServ = ObterValorFormatado(valoresNode, "vServ");
             // This comparison only matches when the current culture's "C2" output is exactly "R$
             // 0,00". Under another culture the vServPrest fallback is never tried. The same
@@ -193,9 +197,9 @@ namespace SolreRio.Services
             string vDeducoes = ObterValorFormatado(valoresNode, "vDeducoes");
             string vDescIncond = ObterValorFormatado(valoresNode, "vDescIncond");
             string vDescCond = ObterValorFormatado(valoresNode, "vDescCond");
-            string vBC = ObterValorFormatado(valoresNode, "vBC");
-            string pAliq = ObterValorFormatado(valoresNode, "pAliqAplic", true);
-            string vISS = ObterValorFormatado(valoresNode, "vISSQN");
+            string vBC = ObterValorFormatado(valoresCalculadosNode, "vBC");
+            string pAliq = ObterValorFormatado(valoresCalculadosNode, "pAliqAplic", true);
+            string vISS = ObterValorFormatado(valoresCalculadosNode, "vISSQN");
 
             string issRetidoStr = "NÃO";
             XmlNode? tribMunNode = ObterNoFilho(valoresNode, "trib") ?? ObterNoFilho(valoresNode, "tribMun");
@@ -207,7 +211,7 @@ namespace SolreRio.Services
                 if (tribIss == "1" || tribIss == "2") issRetidoStr = "SIM";
             }
 
-            string vLiq = ObterValorFormatado(valoresNode, "vLiq");
+            string vLiq = ObterValorFormatado(valoresCalculadosNode, "vLiq");
             
             string vPIS = ObterValorFormatado(valoresNode, "vRetPIS");
             string vCOFINS = ObterValorFormatado(valoresNode, "vRetCOFINS");
@@ -221,12 +225,9 @@ namespace SolreRio.Services
             if (vINSS == "R$ 0,00") vINSS = ObterValorFormatado(valoresNode, "vRetINSS");
 
             string infAdic = ObterTexto(doc.DocumentElement, "infCpl", "---");
-            // The alternatives are tried in order, and the first node found supplies the
+            // The sync's list of names is tried in order, and the first node found supplies the
             // replaced-invoice identifier.
-            XmlNode? substNode = doc.SelectSingleNode("//*[local-name()='chNFSeSubst']") ?? 
-                                  doc.SelectSingleNode("//*[local-name()='subst']/*[local-name()='chNFSeSubst']") ??
-                                  doc.SelectSingleNode("//*[local-name()='NfseSubstituida']") ??
-                                  doc.SelectSingleNode("//*[local-name()='chNfseSubst']");
+            XmlNode? substNode = NfeMonitorService.ObterNoNotaSubstituida(doc);
             // A node whose text is only whitespace is treated as having no replaced invoice.
             if (substNode != null && !string.IsNullOrEmpty(substNode.InnerText.Trim()))
             {

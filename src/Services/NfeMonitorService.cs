@@ -1759,10 +1759,16 @@ namespace SolreRio.Services
                     tipoNota = "Tomados";
                 }
 
-                var substNode = GetNode("chNFSeSubst", ref doc) ?? doc.SelectSingleNode("//*[local-name()='subst']/*[local-name()='chNFSeSubst']") ?? GetNode("NfseSubstituida", ref doc) ?? GetNode("chNfseSubst", ref doc) ?? GetNode("chSubstda", ref doc) ?? doc.SelectSingleNode("//*[local-name()='subst']/*[local-name()='chSubstda']");
+                var substNode = ObterNoNotaSubstituida(doc);
                 if (substNode != null) notaSubstituida = substNode.InnerText.Trim();
             }
             catch (Exception) { }
+        }
+
+        /// <summary>The replaced note's key, under any of the names the NFS-e layouts give it; the DANFSe reads it the same way.</summary>
+        internal static XmlNode? ObterNoNotaSubstituida(XmlDocument doc)
+        {
+            return GetNode("chNFSeSubst", ref doc) ?? doc.SelectSingleNode("//*[local-name()='subst']/*[local-name()='chNFSeSubst']") ?? GetNode("NfseSubstituida", ref doc) ?? GetNode("chNfseSubst", ref doc) ?? GetNode("chSubstda", ref doc) ?? doc.SelectSingleNode("//*[local-name()='subst']/*[local-name()='chSubstda']");
         }
 
         private static bool EhEventoCancelamento(string xmlContent)

@@ -1,7 +1,10 @@
 using System;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using SolreRio.Services;
 
 // Os testes compartilham AppConfig.Instance, a sessão de App e a instância única do monitor.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -15,6 +18,17 @@ namespace SolreRio.Tests
         {
             CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
             CultureInfo.CurrentUICulture = new CultureInfo("pt-BR");
+        }
+
+        /// <summary>
+        /// Remove os bancos que uma execução anterior deixou para estes CNPJs: o AppData é o mesmo a
+        /// cada `dotnet test`, com seus cursores de NSU, notas e o intervalo de 1 hora da SEFAZ.
+        /// </summary>
+        public static void RemoverBancos(params string[] cnpjs)
+        {
+            DatabaseService.LimparPoolConexoes();
+            foreach (string banco in cnpjs.Select(DatabaseService.GetDbFilePath).Where(File.Exists))
+                File.Delete(banco);
         }
 
         /// <summary>Certificado autoassinado com o CN no formato ICP-Brasil "NOME:DÍGITOS".</summary>

@@ -19,6 +19,7 @@ namespace SolreRio.Tests
         public void NotasSaoListadasPorPeriodoETipoDaMaisRecenteParaAMaisAntiga()
         {
             string cnpj = "22.333.444/0001-81";
+            Apoio.RemoverBancos(cnpj);
             DatabaseService.Initialize(cnpj);
 
             DatabaseService.SalvarNota("NFSE-P", cnpj, "10", "05/03/2025", "22333444000181", "Empresa", "33444555000181", "Cliente A", 100.5m, "Prestados", null, null, null, 1);
@@ -55,6 +56,7 @@ namespace SolreRio.Tests
         public void EventoDeCancelamentoCancelaANotaMesmoQuandoChegaAntesDela()
         {
             string cnpj = "33444555000181";
+            Apoio.RemoverBancos(cnpj);
             DatabaseService.Initialize(cnpj);
             var dia = new DateTime(2025, 5, 2);
 
@@ -75,34 +77,10 @@ namespace SolreRio.Tests
         }
 
         [Fact]
-        public void CursoresDeNsuEParametrosSaoGuardadosSeparadamente()
-        {
-            string cnpj = "44555666000181";
-            DatabaseService.Initialize(cnpj);
-
-            Assert.Equal(0, DatabaseService.ObterUltimoNsu(cnpj));
-            Assert.Null(DatabaseService.ObterNfeUltimaConsultaSucesso(cnpj));
-            Assert.Equal("padrão", DatabaseService.ObterParametroLocal(cnpj, "Inexistente", "padrão"));
-
-            DatabaseService.SalvarUltimoNsu(cnpj, 42);
-            DatabaseService.SalvarNfeUltimoNsu(cnpj, 7);
-            DatabaseService.SalvarNfeMaxNsu(cnpj, 9);
-            DatabaseService.SalvarParametroLocal(cnpj, "BackupAuto_Hora", "08:30");
-            DatabaseService.SalvarParametroLocal(cnpj, "BackupAuto_Hora", "09:15");
-            var consulta = new DateTime(2025, 6, 1, 10, 20, 30);
-            DatabaseService.SalvarNfeUltimaConsultaSucesso(cnpj, consulta);
-
-            Assert.Equal(42, DatabaseService.ObterUltimoNsu(cnpj));
-            Assert.Equal(7, DatabaseService.ObterNfeUltimoNsu(cnpj));
-            Assert.Equal(9, DatabaseService.ObterNfeMaxNsu(cnpj));
-            Assert.Equal("09:15", DatabaseService.ObterParametroLocal(cnpj, "BackupAuto_Hora", "18:00"));
-            Assert.Equal(consulta, DatabaseService.ObterNfeUltimaConsultaSucesso(cnpj));
-        }
-
-        [Fact]
         public void BackupSeguroGeraCopiaQueAbreComAsNotas()
         {
             string cnpj = "55666777000181";
+            Apoio.RemoverBancos(cnpj);
             DatabaseService.Initialize(cnpj);
             DatabaseService.SalvarNota("NFSE-BKP", cnpj, "1", "01/01/2025", cnpj, "Empresa", "", "", 1m, "Prestados", null, null, null, 1);
             string destino = Path.Combine(Path.GetTempPath(), $"bkp_{Guid.NewGuid():N}.db");

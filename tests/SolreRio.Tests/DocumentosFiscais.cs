@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Linq;
 
 namespace SolreRio.Tests
@@ -34,15 +36,22 @@ namespace SolreRio.Tests
         public static string ChaveNfse(string cnpjPrestador, int numero) =>
             "3550308" + "2" + cnpjPrestador + numero.ToString("D13") + "2503123456789" + "9" + "0";
 
-        /// <summary>NFS-e do padrão nacional; <paramref name="substituida"/> é a chave da nota que ela substitui.</summary>
-        public static string Nfse(string chave, string prestCnpj, string prestNome, string tomaCnpj, string tomaNome, string vServ, string substituida = "", string elementoSubstituida = "chSubstda") =>
-            $"<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infNFSe Id=\"NFS{chave}\"><xLocEmi>São Paulo</xLocEmi><nNFSe>{int.Parse(chave.Substring(22, 13))}</nNFSe><dhProc>2025-03-10T11:00:00-03:00</dhProc>" +
+        /// <summary>
+        /// NFS-e do padrão nacional, com ISS de 2% retido: o infNFSe traz os valores calculados antes do DPS.
+        /// <paramref name="substituida"/> é a chave da nota que ela substitui.
+        /// </summary>
+        public static string Nfse(string chave, string prestCnpj, string prestNome, string tomaCnpj, string tomaNome, string vServ, string substituida = "")
+        {
+            decimal servico = decimal.Parse(vServ, CultureInfo.InvariantCulture), iss = Math.Round(servico * 0.02m, 2);
+            return $"<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infNFSe Id=\"NFS{chave}\"><xLocEmi>São Paulo</xLocEmi><nNFSe>{int.Parse(chave.Substring(22, 13))}</nNFSe><dhProc>2025-03-10T11:00:00-03:00</dhProc>" +
             $"<emit><CNPJ>{prestCnpj}</CNPJ><xNome>{prestNome}</xNome><enderNac><xLgr>Rua dos Serviços</xLgr><nro>20</nro><xBairro>Centro</xBairro><cMun>3550308</cMun><UF>SP</UF><CEP>01001000</CEP></enderNac></emit>" +
+            $"<valores><pAliqAplic>2.00</pAliqAplic><vISSQN>{iss.ToString(CultureInfo.InvariantCulture)}</vISSQN><vLiq>{(servico - iss).ToString(CultureInfo.InvariantCulture)}</vLiq></valores>" +
             $"<DPS><infDPS Id=\"DPS{chave.Substring(0, 42)}\"><dhEmi>2025-03-10T10:30:00-03:00</dhEmi><dCompet>2025-03-10</dCompet>" +
-            (substituida == "" ? "" : $"<subst><{elementoSubstituida}>{substituida}</{elementoSubstituida}><cMotivo>01</cMotivo></subst>") +
+            (substituida == "" ? "" : $"<subst><chSubstda>{substituida}</chSubstda><cMotivo>01</cMotivo></subst>") +
             $"<prest><CNPJ>{prestCnpj}</CNPJ></prest><toma><CNPJ>{tomaCnpj}</CNPJ><xNome>{tomaNome}</xNome></toma>" +
             "<serv><cServ><cTribNac>010101</cTribNac><xDescServ>Consultoria em sistemas</xDescServ></cServ></serv>" +
-            $"<valores><vServPrest><vServ>{vServ}</vServ></vServPrest><vLiq>{vServ}</vLiq></valores></infDPS></DPS></infNFSe></NFSe>";
+            $"<valores><vServPrest><vServ>{vServ}</vServ></vServPrest><trib><tribMun><tribISSQN>1</tribISSQN><tpRetISSQN>2</tpRetISSQN></tribMun></trib></valores></infDPS></DPS></infNFSe></NFSe>";
+        }
 
         public static string CancelamentoNfse(string chave, string autorCnpj) =>
             $"<evento xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infEvento Id=\"EVT{chave}101101001\"><pedRegEvento versao=\"1.00\"><infPedReg Id=\"PRE{chave}101101\">" +

@@ -17,6 +17,7 @@ namespace SolreRio.Tests
             using var certificado = new CertificadoInstalado("EMPRESA MANIFESTANTE SA:" + empresa);
             string conhecida = DocumentosFiscais.ChaveNfe(fornecedor, 501), desconhecida = DocumentosFiscais.ChaveNfe(fornecedor, 502);
             servidor.Gravar("nfe", empresa, "01.xml", DocumentosFiscais.ResNfe(conhecida, fornecedor, "FORNECEDOR DE PECAS LTDA", "80.00"));
+            Apoio.RemoverBancos(empresa);
             DatabaseService.Initialize(empresa);
             foreach (string chave in new[] { conhecida, desconhecida })
                 DatabaseService.SalvarNfeNota(chave, empresa, "501", "12/03/2025", fornecedor, "FORNECEDOR DE PECAS LTDA", empresa, "EMPRESA MANIFESTANTE SA", 80m, "Entrada", null, null, null, 1);

@@ -50,7 +50,7 @@ namespace SolreRio.Tests
         public void DanfseMostraPrestadorTomadorValorENotaSubstituida()
         {
             string substituida = DocumentosFiscais.ChaveNfse("77888999000181", 8);
-            string xml = Xml("nfse.xml", DocumentosFiscais.Nfse(DocumentosFiscais.ChaveNfse("77888999000181", 9), "77888999000181", "FORNECEDOR DE SERVICOS LTDA", "66777888000181", "TOMADOR EXEMPLO SA", "1500.50", substituida, "chNFSeSubst"));
+            string xml = Xml("nfse.xml", DocumentosFiscais.Nfse(DocumentosFiscais.ChaveNfse("77888999000181", 9), "77888999000181", "FORNECEDOR DE SERVICOS LTDA", "66777888000181", "TOMADOR EXEMPLO SA", "1500.50", substituida));
             string pdf = Path.Combine(_pasta, "danfse.pdf");
 
             DanfseGenerator.GerarDanfsePdf(xml, pdf);
@@ -60,6 +60,8 @@ namespace SolreRio.Tests
             Assert.Contains("77.888.999/0001-81", texto);
             Assert.Contains("TOMADOR EXEMPLO SA", texto);
             Assert.Contains(1500.50m.ToString("C2"), texto);
+            // O valor líquido vem dos valores calculados do infNFSe (R$ 1.500,50 menos o ISS retido de 2%).
+            Assert.Contains(1470.49m.ToString("C2"), texto);
             Assert.Contains(substituida, texto);
         }
 

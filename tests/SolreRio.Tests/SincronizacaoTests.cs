@@ -24,9 +24,10 @@ namespace SolreRio.Tests
             App.EmpresasEscritorio = null!;
         }
 
-        /// <summary>Remove os downloads de execuções anteriores (ficam na pasta do aplicativo).</summary>
-        private static void LimparDownloads(params string[] cnpjs)
+        /// <summary>Remove os bancos e os downloads de execuções anteriores (os downloads ficam na pasta do aplicativo).</summary>
+        private static void LimparExecucaoAnterior(params string[] cnpjs)
         {
+            Apoio.RemoverBancos(cnpjs);
             foreach (string cnpj in cnpjs)
                 foreach (string raiz in new[] { "Downloads_NFe", "Downloads_NFSe" })
                 {
@@ -39,7 +40,7 @@ namespace SolreRio.Tests
         public async Task SincronizacaoManualBaixaNfeENfseDaEmpresaERespeitaOIntervaloDaSefaz()
         {
             const string empresa = "66777888000181", fornecedor = "77888999000181", cliente = "12131415000183";
-            LimparDownloads(empresa);
+            LimparExecucaoAnterior(empresa);
             await using var servidor = await ServidorDeTeste.IniciarAsync();
             using var certificado = new CertificadoInstalado("EMPRESA SYNC LTDA:" + empresa);
             DatabaseService.Initialize(empresa);
@@ -49,9 +50,10 @@ namespace SolreRio.Tests
             App.CurrentCompany = new EscritorioEmpresaDto { Cnpj = empresa, RazaoSocial = "EMPRESA SYNC LTDA", AcessoCustom = true };
 
             string emitida = DocumentosFiscais.ChaveNfe(empresa, 101), recebida = DocumentosFiscais.ChaveNfe(fornecedor, 7);
-            servidor.Gravar("nfe", empresa, "01.xml", DocumentosFiscais.NfeProc(emitida, empresa, "EMPRESA SYNC LTDA", cliente, "CLIENTE FINAL SA", "1500.00", ("P1", "Parafuso", "10.0000", "150.0000000000", "1500.00")));
-            servidor.Gravar("nfe", empresa, "02.xml", DocumentosFiscais.ResNfe(recebida, fornecedor, "FORNECEDOR DE PECAS LTDA", "250.75"));
-            servidor.Gravar("nfe", empresa, "03.xml", DocumentosFiscais.CancelamentoNfe(emitida, empresa));
+            // O cancelamento chega antes da nota: ela é gravada já como "Cancelado".
+            servidor.Gravar("nfe", empresa, "01.xml", DocumentosFiscais.CancelamentoNfe(emitida, empresa));
+            servidor.Gravar("nfe", empresa, "02.xml", DocumentosFiscais.NfeProc(emitida, empresa, "EMPRESA SYNC LTDA", cliente, "CLIENTE FINAL SA", "1500.00", ("P1", "Parafuso", "10.0000", "150.0000000000", "1500.00")));
+            servidor.Gravar("nfe", empresa, "03.xml", DocumentosFiscais.ResNfe(recebida, fornecedor, "FORNECEDOR DE PECAS LTDA", "250.75"));
             string prestada = DocumentosFiscais.ChaveNfse(empresa, 55), tomada = DocumentosFiscais.ChaveNfse(fornecedor, 9), substituida = DocumentosFiscais.ChaveNfse(fornecedor, 8);
             servidor.Gravar("nfse", empresa, "01.xml", DocumentosFiscais.Nfse(prestada, empresa, "EMPRESA SYNC LTDA", cliente, "CLIENTE FINAL SA", "800.00"));
             servidor.Gravar("nfse", empresa, "02.xml", DocumentosFiscais.Nfse(tomada, fornecedor, "FORNECEDOR DE PECAS LTDA", empresa, "EMPRESA SYNC LTDA", "300.00", substituida));
@@ -86,7 +88,8 @@ namespace SolreRio.Tests
         public async Task EscritorioComECpfConsultaPeloCpfEArquivaCadaNotaNoSeuCliente()
         {
             const string escritorio = "13141516000106", clienteA = "99000111000165", clienteB = "10111213000144", terceiro = "77888999000181", cpf = "98765432100";
-            LimparDownloads(clienteA, clienteB);
+            // "" é onde a nota sem cliente iria parar se fosse arquivada (banco ".db" e a própria Downloads_NFe).
+            LimparExecucaoAnterior(escritorio, clienteA, clienteB, "");
             await using var servidor = await ServidorDeTeste.IniciarAsync();
             using var certificado = new CertificadoInstalado("CONTADOR RESPONSAVEL:" + cpf);
             DatabaseService.Initialize(escritorio);
@@ -112,6 +115,54 @@ namespace SolreRio.Tests
             Assert.Equal((compraB, "Entrada"), (notasB.Single().ChaveAcesso, notasB.Single().Tipo));
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", clienteA, "Saída", "XML", vendaA + ".xml")));
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", clienteB, "Entrada", "XML", compraB + ".xml")));
+            // A nota sem cliente correspondente não vai para banco nem pasta nenhuma.
+            foreach (string banco in Directory.GetFiles(Path.GetDirectoryName(DatabaseService.GetDbFilePath(escritorio))!, "*.db"))
+                Assert.DoesNotContain(DatabaseService.ListarNfeNotasLocais(Path.GetFileNameWithoutExtension(banco), Inicio, Fim, true, true), n => n.ChaveAcesso == semCliente);
+            Assert.Empty(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe"), semCliente + ".xml", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public async Task MonitorAutomaticoBaixaOClienteComCertificadoEDeixaDeForaOQueDesligouOSincronismo()
+        {
+            const string escritorio = "15161718000137", clienteUm = "20212223000120", clienteDois = "30313233000105", fornecedor = "77888999000181";
+            LimparExecucaoAnterior(escritorio, clienteUm, clienteDois);
+            await using var servidor = await ServidorDeTeste.IniciarAsync();
+            using var certEscritorio = new CertificadoInstalado("ESCRITORIO CONTABIL LTDA:" + escritorio);
+            using var certClienteUm = new CertificadoInstalado("CLIENTE UM LTDA:" + clienteUm);
+            DatabaseService.Initialize(escritorio);
+            DatabaseService.SalvarParametroLocal(escritorio, "Monitor_CertificadoThumbprint", certEscritorio.Certificado.Thumbprint);
+            DatabaseService.Initialize(clienteUm);
+            DatabaseService.SalvarParametroLocal(clienteUm, "Monitor_CertificadoThumbprint", certClienteUm.Certificado.Thumbprint);
+            // Sem certificado próprio o cliente dois usaria o do escritório, mas desligou o sincronismo automático.
+            DatabaseService.Initialize(clienteDois);
+            DatabaseService.SalvarParametroLocal(clienteDois, "Monitor_SincronismoAutomatico", "False");
+            App.IsEscritorio = true;
+            App.CnpjEscritorio = escritorio;
+            App.EmpresasEscritorio = new List<EscritorioEmpresaDto>
+            {
+                new EscritorioEmpresaDto { Cnpj = clienteUm, RazaoSocial = "CLIENTE UM LTDA", AcessoCustom = true },
+                new EscritorioEmpresaDto { Cnpj = clienteDois, RazaoSocial = "CLIENTE DOIS LTDA", AcessoCustom = true },
+            };
+            string compraUm = DocumentosFiscais.ChaveNfe(fornecedor, 11), compraDois = DocumentosFiscais.ChaveNfe(fornecedor, 12);
+            servidor.Gravar("nfe", clienteUm, "01.xml", DocumentosFiscais.ResNfe(compraUm, fornecedor, "FORNECEDOR DE PECAS LTDA", "10.00"));
+            servidor.Gravar("nfe", clienteDois, "01.xml", DocumentosFiscais.ResNfe(compraDois, fornecedor, "FORNECEDOR DE PECAS LTDA", "20.00"));
+
+            var primeiraRodada = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Action<bool> aoMudarEstado = sincronizando => { if (!sincronizando) primeiraRodada.TrySetResult(); };
+            NfeMonitorService.Instance.OnSyncStateChanged += aoMudarEstado;
+            try
+            {
+                NfeMonitorService.Instance.StartMonitor();
+                await primeiraRodada.Task.WaitAsync(TimeSpan.FromMinutes(2));
+            }
+            finally
+            {
+                NfeMonitorService.Instance.StopMonitor();
+                NfeMonitorService.Instance.OnSyncStateChanged -= aoMudarEstado;
+            }
+
+            Assert.Equal(compraUm, DatabaseService.ListarNfeNotasLocais(clienteUm, Inicio, Fim, true, true).Single().ChaveAcesso);
+            Assert.Empty(DatabaseService.ListarNfeNotasLocais(clienteDois, Inicio, Fim, true, true));
         }
     }
 }

@@ -551,7 +551,7 @@ namespace SolreRio
             else
             {
                 int restam = LimiteTentativas - _tentativasFalhas;
-                txtStatus.Text = $"Credenciais incorretas. Restam {restam} tentativa(s).";
+                txtStatus.Text = $"{txtStatus.Text} Restam {restam} tentativa(s).";
                 txtStatus.Foreground = System.Windows.Media.Brushes.Red;
             }
         }

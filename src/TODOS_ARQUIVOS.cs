@@ -25,6 +25,7 @@ namespace SolreRio
 
         private static NotifyIcon? _notifyIcon;
         private static Icon? _originalIcon;
+        private static Icon? _iconeSincronizando;
         public static bool EncerramentoPeloTray { get; set; } = false;
 
         protected override void OnStartup(StartupEventArgs e)
@@ -392,6 +393,9 @@ namespace SolreRio
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         public static void DefinirIconeTray(bool sincronizando)
         {
             if (_notifyIcon == null || _originalIcon == null) return;
@@ -416,9 +420,14 @@ namespace SolreRio
                         }
                     }
                     // GetHicon creates an unmanaged handle that Icon.FromHandle does not take
-                    // ownership of, so each sync start allocates a new handle.
-                    Icon modIcon = Icon.FromHandle(bmp.GetHicon());
+                    // ownership of, so the icon is cloned into one that owns its handle, the
+                    // handle is destroyed, and the previous badge is disposed once replaced.
+                    IntPtr hIcon = bmp.GetHicon();
+                    Icon modIcon = (Icon)Icon.FromHandle(hIcon).Clone();
+                    DestroyIcon(hIcon);
                     _notifyIcon.Icon = modIcon;
+                    _iconeSincronizando?.Dispose();
+                    _iconeSincronizando = modIcon;
                 }
                 else
                 {

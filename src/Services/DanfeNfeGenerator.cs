@@ -85,9 +85,9 @@ namespace SolreRio.Services
                 // An empty default makes TryParse fail when dhEmi is absent, so the date stays
                 // "---".
                 var dhEmiStr = ExtraiNo(resNFeNode, "dhEmi", "");
-                // The date is parsed with the current culture. An ISO value with an offset is
-                // converted to local time before it is formatted.
-                if (DateTime.TryParse(dhEmiStr, out var dtEmi))
+                // The date is parsed with the current culture. An ISO value with an offset keeps
+                // the document's own clock time, whatever the machine's time zone.
+                if (DateTimeOffset.TryParse(dhEmiStr, out var dtEmi))
                 {
                     dataEmissaoStr = dtEmi.ToString("dd/MM/yyyy HH:mm:ss");
                 }
@@ -278,10 +278,10 @@ namespace SolreRio.Services
         internal static string FormatarMoeda(XmlNode? pai, string localName)
         {
             var valor = ExtraiNo(pai, localName, "0.00");
-            // The first attempt swaps the dot for a comma and parses in the current culture, so
-            // "1234.56" is read as 1234,56 under pt-BR. The invariant parse is the second attempt,
-            // for cultures where that swapped form is rejected.
-            if (decimal.TryParse(valor.Replace(".", ","), out var dec) || decimal.TryParse(valor, System.Globalization.CultureInfo.InvariantCulture, out dec))
+            // The first attempt swaps the dot for a comma and parses as pt-BR, so "1234.56" is
+            // read as 1234,56 whatever the machine's culture. The invariant parse is the second
+            // attempt, for text that the swapped form does not fit.
+            if (decimal.TryParse(valor.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out var dec) || decimal.TryParse(valor, System.Globalization.CultureInfo.InvariantCulture, out dec))
             {
                 // C2 uses the current culture's currency symbol and separators, so the output
                 // matches "R$ 1.234,56" only under pt-BR.

@@ -58,11 +58,10 @@ namespace SolreRio.Services
             string ObterValorFormatado(XmlNode? pai, string localName, bool ehPorcentagem = false)
             {
                 string valStr = ObterTexto(pai, localName, "0,00");
-                // The first attempt swaps '.' for ',' and parses with the current culture, so
-                // "1500.50" is read as 1500,50 when the culture uses a decimal comma. The
-                // invariant-culture attempt handles the dot-decimal form when the first attempt
-                // fails.
-                if (decimal.TryParse(valStr.Replace(".", ","), out decimal val) || decimal.TryParse(valStr, System.Globalization.CultureInfo.InvariantCulture, out val))
+                // The first attempt swaps '.' for ',' and parses as pt-BR, so "1500.50" is read
+                // as 1500,50 whatever the machine's culture. The invariant-culture attempt handles
+                // text that the swapped form does not fit.
+                if (decimal.TryParse(valStr.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out decimal val) || decimal.TryParse(valStr, System.Globalization.CultureInfo.InvariantCulture, out val))
                 {
                     if (!ehPorcentagem)
                     {
@@ -108,8 +107,8 @@ namespace SolreRio.Services
             {
                 string dt = dataNode.InnerText.Trim();
                 // This parse uses the current culture, so a full timestamp that it accepts is
-                // shown with its time.
-                if (DateTime.TryParse(dt, out DateTime dataFormatada))
+                // shown with its time, as written in the document whatever its offset.
+                if (DateTimeOffset.TryParse(dt, out DateTimeOffset dataFormatada))
                 {
                     dataEmissaoStr = dataFormatada.ToString("dd/MM/yyyy HH:mm:ss");
                 }
@@ -189,10 +188,9 @@ namespace SolreRio.Services
             XmlNode? valoresCalculadosNode = No("valores");
             XmlNode? valoresNode = ObterNoFilho(No("infDPS"), "valores") ?? valoresCalculadosNode;
             string vServ = ObterValorFormatado(valoresNode, "vServ");
-            // This comparison only matches when the current culture's "C2" output is exactly "R$
-            // 0,00". Under another culture the vServPrest fallback is never tried. The same
-            // applies to the IR and INSS fallbacks below.
-            if (vServ == "R$ 0,00") vServ = ObterValorFormatado(valoresNode, "vServPrest");
+            // A zero is compared in the current culture's "C2" form, as ObterValorFormatado
+            // writes it. The same applies to the IR and INSS fallbacks below.
+            if (vServ == 0m.ToString("C2")) vServ = ObterValorFormatado(valoresNode, "vServPrest");
             
             string vDeducoes = ObterValorFormatado(valoresNode, "vDeducoes");
             string vDescIncond = ObterValorFormatado(valoresNode, "vDescIncond");
@@ -206,9 +204,10 @@ namespace SolreRio.Services
             if (tribMunNode != null)
             {
                 string tribIss = ObterTexto(tribMunNode, "tpRetISSQN", "");
-                // Only the codes "1" and "2" mark the ISS as withheld. Any other code, an empty
-                // value or a missing trib/tribMun node shows "NÃO".
-                if (tribIss == "1" || tribIss == "2") issRetidoStr = "SIM";
+                // Only the codes "2" (by the client) and "3" (by the intermediary) mark the ISS as
+                // withheld. Code "1", any other code, an empty value or a missing trib/tribMun
+                // node shows "NÃO".
+                if (tribIss == "2" || tribIss == "3") issRetidoStr = "SIM";
             }
 
             string vLiq = ObterValorFormatado(valoresCalculadosNode, "vLiq");
@@ -219,10 +218,10 @@ namespace SolreRio.Services
             string vIR = ObterValorFormatado(valoresNode, "vRetIRRF");
             // vRetIRRF is preferred. vRetIR is consulted only when the first value formats as
             // zero, including when it is absent.
-            if (vIR == "R$ 0,00") vIR = ObterValorFormatado(valoresNode, "vRetIR");
+            if (vIR == 0m.ToString("C2")) vIR = ObterValorFormatado(valoresNode, "vRetIR");
             string vINSS = ObterValorFormatado(valoresNode, "vRetPrev");
             // vRetPrev is preferred, and vRetINSS is used when it formats as zero.
-            if (vINSS == "R$ 0,00") vINSS = ObterValorFormatado(valoresNode, "vRetINSS");
+            if (vINSS == 0m.ToString("C2")) vINSS = ObterValorFormatado(valoresNode, "vRetINSS");
 
             string infAdic = ObterTexto(doc.DocumentElement, "infCpl", "---");
             // The sync's list of names is tried in order, and the first node found supplies the

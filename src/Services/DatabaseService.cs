@@ -665,22 +665,22 @@ namespace SolreRio.Services
 
         /// <summary>
         /// Tries the fixed format dd/MM/yyyy first, so "05/03/2024" means March 5 whatever the
-        /// culture. After that, the culture-dependent parse accepts ISO strings and timestamps. "?"
-        /// is treated as no date.
+        /// culture. After that, the culture-dependent parse accepts ISO strings and timestamps,
+        /// keeping the date written in a timestamp whatever its offset. "?" is treated as no date.
         /// </summary>
         private static string? ConverterDataParaIso(string? dataEmissao)
         {
             if (string.IsNullOrEmpty(dataEmissao) || dataEmissao == "?") return null;
             try
             {
-                if (DateTime.TryParseExact(dataEmissao, "dd/MM/yyyy", null, System.Globalization.DateTimeStyles.None, out var dtBr))
+                if (DateTime.TryParseExact(dataEmissao, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dtBr))
                 {
                     return dtBr.ToString("yyyy-MM-dd");
                 }
             }
             catch { }
 
-            if (DateTime.TryParse(dataEmissao, out var dt))
+            if (DateTimeOffset.TryParse(dataEmissao, out var dt))
             {
                 return dt.ToString("yyyy-MM-dd");
             }

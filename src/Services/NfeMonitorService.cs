@@ -49,8 +49,10 @@ namespace SolreRio.Services
             Log("Monitor de notas em segundo plano inicializado.");
 
             // Fire-and-forget. Exceptions inside the loop are only logged, so the caller never
-            // observes them.
-            Task.Run(() => MonitorLoopAsync(_cts.Token));
+            // observes them. The token is taken now, so a StopMonitor or a new StartMonitor before
+            // the task starts cannot hand this loop a null or another loop's source.
+            var token = _cts.Token;
+            Task.Run(() => MonitorLoopAsync(token));
         }
 
         public void StopMonitor()
@@ -1587,11 +1589,11 @@ namespace SolreRio.Services
                 prestadorNome = GetNodeText(resNode, "xNome", "---");
                 
                 string dtEmi = GetNodeText(resNode, "dhEmi", "---");
-                if (DateTime.TryParse(dtEmi, out var dt)) dataEmissao = dt.ToString("dd/MM/yyyy");
+                if (DateTimeOffset.TryParse(dtEmi, out var dt)) dataEmissao = dt.ToString("dd/MM/yyyy");
                 
-                // The dot is replaced with a comma before parsing with the current culture, so
-                // "1234.56" becomes "1234,56". A failed parse leaves valor at 0.
-                decimal.TryParse(GetNodeText(resNode, "vNF", "0").Replace(".", ","), out valor);
+                // The dot is replaced with a comma before parsing as pt-BR, so "1234.56" becomes
+                // "1234,56" whatever the machine's culture. A failed parse leaves valor at 0.
+                decimal.TryParse(GetNodeText(resNode, "vNF", "0").Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out valor);
                 string cSit = GetNodeText(resNode, "cSitNFe", "---");
                 if (cSit == "3") status = "Cancelado";
                 
@@ -1607,7 +1609,7 @@ namespace SolreRio.Services
             numero = GetNodeText(ide, "nNF", "---");
 
             string dtEmissao = GetNodeText(ide, "dhEmi", GetNodeText(ide, "dEmi", ""));
-            if (DateTime.TryParse(dtEmissao, out var dtFull)) dataEmissao = dtFull.ToString("dd/MM/yyyy");
+            if (DateTimeOffset.TryParse(dtEmissao, out var dtFull)) dataEmissao = dtFull.ToString("dd/MM/yyyy");
             else if (dtEmissao.Length >= 10 && DateTime.TryParse(dtEmissao.Substring(0, 10), out var dtOnlyDate)) dataEmissao = dtOnlyDate.ToString("dd/MM/yyyy");
 
             var infNFe = GetNode("infNFe", ref doc);
@@ -1629,7 +1631,7 @@ namespace SolreRio.Services
 
             // Searches for vNF under total first, then under ICMSTot.
             var total = GetNode("total", ref doc) ?? GetNode("ICMSTot", ref doc);
-            decimal.TryParse(GetNodeText(total, "vNF", "0").Replace(".", ","), out valor);
+            decimal.TryParse(GetNodeText(total, "vNF", "0").Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out valor);
 
             string cnpjLimpoEmpresa = new string(cnpjEmpresa.Where(char.IsDigit).ToArray());
             string emitCnpjLimpo = new string(prestadorCnpj.Where(char.IsDigit).ToArray());
@@ -1693,7 +1695,7 @@ namespace SolreRio.Services
                 if (dhNode != null) 
                 {
                     string dt = dhNode.InnerText.Trim();
-                    if (DateTime.TryParse(dt, out var dtFull)) dataEmissao = dtFull.ToString("dd/MM/yyyy");
+                    if (DateTimeOffset.TryParse(dt, out var dtFull)) dataEmissao = dtFull.ToString("dd/MM/yyyy");
                     else if (dt.Length >= 10) 
                     {
                         if (DateTime.TryParse(dt.Substring(0, 10), out var dtOnlyDate)) dataEmissao = dtOnlyDate.ToString("dd/MM/yyyy");
@@ -1706,10 +1708,10 @@ namespace SolreRio.Services
                 if (vServNode != null) 
                 {
                     string v = vServNode.InnerText.Trim();
-                    // Tries the comma form under the current culture first, then the invariant
-                    // culture. A successful parse is reformatted with "C2" in the current culture;
-                    // otherwise the raw text is kept.
-                    if (decimal.TryParse(v.Replace(".", ","), out decimal dblV) || decimal.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out dblV))
+                    // Tries the comma form as pt-BR first, then the invariant culture. A successful
+                    // parse is reformatted with "C2" in the current culture; otherwise the raw text
+                    // is kept.
+                    if (decimal.TryParse(v.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out decimal dblV) || decimal.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out dblV))
                         valor = dblV.ToString("C2");
                     else
                         valor = v;

@@ -25,7 +25,7 @@ namespace SolreRio.Tests
 
         public static string ResNfe(string chave, string emitCnpj, string emitNome, string vNF) =>
             $"<resNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.01\"><chNFe>{chave}</chNFe><CNPJ>{emitCnpj}</CNPJ><xNome>{emitNome}</xNome><IE>123456789</IE>" +
-            $"<dhEmi>2025-03-12T15:30:00-03:00</dhEmi><tpNF>1</tpNF><vNF>{vNF}</vNF><digVal>YWJj</digVal><dhRecbto>2025-03-12T15:31:00-03:00</dhRecbto><nProt>135250000000002</nProt><cSitNFe>1</cSitNFe></resNFe>";
+            $"<dhEmi>2025-03-12T22:30:00-03:00</dhEmi><tpNF>1</tpNF><vNF>{vNF}</vNF><digVal>YWJj</digVal><dhRecbto>2025-03-12T22:31:00-03:00</dhRecbto><nProt>135250000000002</nProt><cSitNFe>1</cSitNFe></resNFe>";
 
         public static string CancelamentoNfe(string chave, string emitCnpj) =>
             $"<procEventoNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\"><evento versao=\"1.00\"><infEvento Id=\"ID110111{chave}01\"><cOrgao>35</cOrgao><tpAmb>1</tpAmb><CNPJ>{emitCnpj}</CNPJ>" +
@@ -43,10 +43,10 @@ namespace SolreRio.Tests
         public static string Nfse(string chave, string prestCnpj, string prestNome, string tomaCnpj, string tomaNome, string vServ, string substituida = "")
         {
             decimal servico = decimal.Parse(vServ, CultureInfo.InvariantCulture), iss = Math.Round(servico * 0.02m, 2);
-            return $"<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infNFSe Id=\"NFS{chave}\"><xLocEmi>São Paulo</xLocEmi><nNFSe>{int.Parse(chave.Substring(22, 13))}</nNFSe><dhProc>2025-03-10T11:00:00-03:00</dhProc>" +
+            return $"<NFSe xmlns=\"http://www.sped.fazenda.gov.br/nfse\" versao=\"1.00\"><infNFSe Id=\"NFS{chave}\"><xLocEmi>São Paulo</xLocEmi><nNFSe>{int.Parse(chave.Substring(22, 13))}</nNFSe><dhProc>2025-03-10T22:40:00-03:00</dhProc>" +
             $"<emit><CNPJ>{prestCnpj}</CNPJ><xNome>{prestNome}</xNome><enderNac><xLgr>Rua dos Serviços</xLgr><nro>20</nro><xBairro>Centro</xBairro><cMun>3550308</cMun><UF>SP</UF><CEP>01001000</CEP></enderNac></emit>" +
             $"<valores><pAliqAplic>2.00</pAliqAplic><vISSQN>{iss.ToString(CultureInfo.InvariantCulture)}</vISSQN><vLiq>{(servico - iss).ToString(CultureInfo.InvariantCulture)}</vLiq></valores>" +
-            $"<DPS><infDPS Id=\"DPS{chave.Substring(0, 42)}\"><dhEmi>2025-03-10T10:30:00-03:00</dhEmi><dCompet>2025-03-10</dCompet>" +
+            $"<DPS><infDPS Id=\"DPS{chave.Substring(0, 42)}\"><dhEmi>2025-03-10T22:30:00-03:00</dhEmi><dCompet>2025-03-10</dCompet>" +
             (substituida == "" ? "" : $"<subst><chSubstda>{substituida}</chSubstda><cMotivo>01</cMotivo></subst>") +
             $"<prest><CNPJ>{prestCnpj}</CNPJ></prest><toma><CNPJ>{tomaCnpj}</CNPJ><xNome>{tomaNome}</xNome></toma>" +
             "<serv><cServ><cTribNac>010101</cTribNac><xDescServ>Consultoria em sistemas</xDescServ></cServ></serv>" +

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using SolreRio.Services;
@@ -63,6 +64,43 @@ namespace SolreRio.Tests
             // O valor líquido vem dos valores calculados do infNFSe (R$ 1.500,50 menos o ISS retido de 2%).
             Assert.Contains(1470.49m.ToString("C2"), texto);
             Assert.Contains(substituida, texto);
+            // Data e hora como estão na nota, com o fuso dela, qualquer que seja o da máquina.
+            Assert.Contains("10/03/2025 22:30:00", texto);
+        }
+
+        [Fact]
+        public void DanfseMostraOIssRetidoPeloCodigoDoLeiaute()
+        {
+            string nfse = DocumentosFiscais.Nfse(DocumentosFiscais.ChaveNfse("77888999000181", 10), "77888999000181", "FORNECEDOR DE SERVICOS LTDA", "66777888000181", "TOMADOR EXEMPLO SA", "1500.50");
+            // 1: não retido; 2: retido pelo tomador; 3: retido pelo intermediário.
+            foreach (var (codigo, retido) in new[] { ("1", "NÃO"), ("3", "SIM") })
+            {
+                string xml = Xml($"ret{codigo}.xml", nfse.Replace("<tpRetISSQN>2</tpRetISSQN>", $"<tpRetISSQN>{codigo}</tpRetISSQN>"));
+                string pdf = Path.Combine(_pasta, $"ret{codigo}.pdf");
+
+                DanfseGenerator.GerarDanfsePdf(xml, pdf);
+
+                Assert.Contains("ISS RETIDO?" + retido, Ler(pdf).Texto);
+            }
+        }
+
+        [Fact]
+        public void DanfeEDanfseLeemOsValoresDoXmlNumaMaquinaEmIngles()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            string resumo = Xml("res.xml", DocumentosFiscais.ResNfe(DocumentosFiscais.ChaveNfe("77888999000181", 7), "77888999000181", "FORNECEDOR DE PECAS LTDA", "250.75"));
+            // O valor do serviço vem só no vServPrest.
+            string nfse = Xml("nfse.xml", DocumentosFiscais.Nfse(DocumentosFiscais.ChaveNfse("77888999000181", 9), "77888999000181", "FORNECEDOR DE SERVICOS LTDA", "66777888000181", "TOMADOR EXEMPLO SA", "1500.50")
+                .Replace("<vServPrest><vServ>1500.50</vServ></vServPrest>", "<vServPrest>1500.50</vServPrest>"));
+            string pdfResumo = Path.Combine(_pasta, "resumo.pdf"), pdfNfse = Path.Combine(_pasta, "danfse.pdf");
+
+            DanfeNfeGenerator.GerarDanfePdf(resumo, pdfResumo);
+            DanfseGenerator.GerarDanfsePdf(nfse, pdfNfse);
+
+            Assert.Contains("$250.75", Ler(pdfResumo).Texto);
+            string texto = Ler(pdfNfse).Texto;
+            Assert.Contains("$1,500.50", texto);
+            Assert.Contains("$1,470.49", texto);
         }
 
         [Fact]
@@ -79,6 +117,7 @@ namespace SolreRio.Tests
             Assert.Contains(string.Join(" ", Enumerable.Range(0, 11).Select(i => chave.Substring(i * 4, 4))).Substring(0, 24), texto);
             Assert.Contains("FORNECEDOR DE PECAS LTDA", texto);
             Assert.Contains("77.888.999/0001-81", texto);
+            Assert.Contains("12/03/2025 22:30:00", texto);
             Assert.Throws<FileNotFoundException>(() => DanfeNfeGenerator.GerarDanfePdf(Path.Combine(_pasta, "inexistente.xml"), pdf));
             Assert.Throws<FileNotFoundException>(() => DanfseGenerator.GerarDanfsePdf(Path.Combine(_pasta, "inexistente.xml"), pdf));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -67,6 +68,8 @@ namespace SolreRio.Tests
             Assert.Equal("CLIENTE FINAL SA", nfe[emitida].RazaoSocial);
             Assert.Equal(("Entrada", "Concluído", false), (nfe[recebida].Tipo, nfe[recebida].Status, nfe[recebida].TemXmlCompleto));
             Assert.Equal(250.75m.ToString("C2"), nfe[recebida].Valor);
+            // Emitida às 22h30 de Brasília: a data é a da nota, qualquer que seja o fuso da máquina.
+            Assert.Equal("12/03/2025", nfe[recebida].DataEmissao);
             string pastaNfe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", empresa);
             Assert.Equal(Path.Combine(pastaNfe, "Saída", "XML", emitida + ".xml"), nfe[emitida].CaminhoXml);
             Assert.True(File.Exists(nfe[emitida].CaminhoXml));
@@ -77,6 +80,7 @@ namespace SolreRio.Tests
             Assert.Equal(("Prestados", "Cancelado"), (nfse[prestada].Tipo, nfse[prestada].Status));
             Assert.Equal(("Tomados", "Concluído", substituida), (nfse[tomada].Tipo, nfse[tomada].Status, nfse[tomada].NotaSubstituida));
             Assert.True(File.Exists(nfse[tomada].CaminhoXml));
+            Assert.Equal("10/03/2025", nfse[tomada].DataEmissao);
 
             // Uma nota nova na SEFAZ não é buscada de novo antes de uma hora da última consulta.
             servidor.Gravar("nfe", empresa, "04.xml", DocumentosFiscais.ResNfe(DocumentosFiscais.ChaveNfe(fornecedor, 8), fornecedor, "FORNECEDOR DE PECAS LTDA", "10.00"));
@@ -90,6 +94,8 @@ namespace SolreRio.Tests
             const string escritorio = "13141516000106", clienteA = "99000111000165", clienteB = "10111213000144", terceiro = "77888999000181", cpf = "98765432100";
             // "" é onde a nota sem cliente iria parar se fosse arquivada (banco ".db" e a própria Downloads_NFe).
             LimparExecucaoAnterior(escritorio, clienteA, clienteB, "");
+            // O escritório usa um Windows em inglês: os valores do XML, com ponto, são lidos do mesmo jeito.
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
             await using var servidor = await ServidorDeTeste.IniciarAsync();
             using var certificado = new CertificadoInstalado("CONTADOR RESPONSAVEL:" + cpf);
             DatabaseService.Initialize(escritorio);
@@ -113,6 +119,7 @@ namespace SolreRio.Tests
             var notasB = DatabaseService.ListarNfeNotasLocais(clienteB, Inicio, Fim, true, true);
             Assert.Equal((vendaA, "Saída"), (notasA.Single().ChaveAcesso, notasA.Single().Tipo));
             Assert.Equal((compraB, "Entrada"), (notasB.Single().ChaveAcesso, notasB.Single().Tipo));
+            Assert.Equal(("$99.90", "$45.00"), (notasA.Single().Valor, notasB.Single().Valor));
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", clienteA, "Saída", "XML", vendaA + ".xml")));
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads_NFe", clienteB, "Entrada", "XML", compraB + ".xml")));
             // A nota sem cliente correspondente não vai para banco nem pasta nenhuma.

@@ -243,11 +243,8 @@ namespace SolreRio
         {
             try
             {
+                // Without an active company the window warns and closes itself once shown.
                 var configuracoes = new BackupSettingsWindow();
-                // Without an active company the window warns and closes itself in its constructor,
-                // and a closed window cannot be shown.
-                if (App.CurrentCompany == null) return;
-
                 configuracoes.Owner = this;
                 configuracoes.ShowDialog();
                 // The automatic sync switch may have changed, so the status line is repainted.

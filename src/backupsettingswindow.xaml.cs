@@ -21,8 +21,8 @@ namespace SolreRio
         private readonly string _sufixo = string.Empty;
 
         /// <summary>
-        /// If no company is active, the constructor closes the window and returns before loading
-        /// anything. A caller that shows it must expect it to close at once.
+        /// If no company is active, the constructor returns before loading anything and the window
+        /// closes itself as soon as it is shown. A caller that shows it must expect it to close at once.
         /// </summary>
         public BackupSettingsWindow()
         {
@@ -31,7 +31,8 @@ namespace SolreRio
             if (App.CurrentCompany == null)
             {
                 System.Windows.MessageBox.Show("Nenhuma empresa ativa selecionada no sistema. Selecione uma empresa antes de acessar as configurações.", "Aviso", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                this.Close();
+                // A window closed here could no longer be shown, so it closes once loaded.
+                this.Loaded += (s, e) => this.Close();
                 return;
             }
 

@@ -26,7 +26,8 @@ namespace SolreRio
 
         /// <summary>
         /// If no company is active, the constructor closes the window and returns before loading
-        /// anything, like BackupSettingsWindow.
+        /// anything. MainWindow checks for an active company before creating it, so it never shows
+        /// a window closed here.
         /// </summary>
         public ScraperNotasWindow()
         {

@@ -1,4 +1,4 @@
-// Stand-in dos membros estáticos de sessão da classe App (TODOS_ARQUIVOS.cs) que os serviços leem.
+// Stand-in dos membros estáticos de sessão da classe App (App.xaml.cs) que os serviços leem.
 // A App real deriva de System.Windows.Application (PresentationFramework), que não carrega no
 // Linux; os testes definem aqui só o estado da sessão, como o login o deixaria.
 using System.Collections.Generic;

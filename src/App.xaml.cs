@@ -114,7 +114,7 @@ namespace SolreRio
                 string cnpj = empresa.Cnpj;
                 // Only digits are kept, so the formatted CNPJ can be used safely in file names and
                 // paths; "12.345.678/0001-90" becomes "12345678000190".
-                string cnpjLimpo = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(cnpj, char.IsDigit)));
+                string cnpjLimpo = new string(cnpj.Where(char.IsDigit).ToArray());
 
                 // 1. Inicializa o banco SQLite da instância
                 DatabaseService.Initialize(cnpj);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
@@ -82,7 +83,7 @@ namespace SolreRio
             // Setting txt.Text below raises TextChanged again. The second pass finds the text
             // already formatted and stops, so there is no loop.
             string original = txt.Text;
-            string digits = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(original, char.IsDigit)));
+            string digits = new string(original.Where(char.IsDigit).ToArray());
             // Digits beyond 14 are dropped, which also trims pasted text longer than a CNPJ.
             if (digits.Length > 14) digits = digits.Substring(0, 14);
 
@@ -138,7 +139,7 @@ namespace SolreRio
 
             string cnpjEntrada = txtCnpj.Text.Trim();
             // Remove máscara para validar e buscar na API
-            string cnpj = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(cnpjEntrada, char.IsDigit)));
+            string cnpj = new string(cnpjEntrada.Where(char.IsDigit).ToArray());
             
             string senha = txtSenha.Password;
 
@@ -458,7 +459,7 @@ namespace SolreRio
                 if (AppConfig.Instance.HistoricoCnpjs.Count > 10)
                 {
                     // Take keeps the first 10, which are the newest because inserts go at index 0.
-                    AppConfig.Instance.HistoricoCnpjs = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(AppConfig.Instance.HistoricoCnpjs, 10));
+                    AppConfig.Instance.HistoricoCnpjs = AppConfig.Instance.HistoricoCnpjs.Take(10).ToList();
                 }
 
                 AppConfig.Save();
@@ -571,7 +572,7 @@ namespace SolreRio
                 if (string.IsNullOrEmpty(cnpj)) return false;
 
                 // Remove máscara caso ainda exista
-                cnpj = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(cnpj, char.IsDigit)));
+                cnpj = new string(cnpj.Where(char.IsDigit).ToArray());
 
                 if (cnpj.Length != 14) return false;
 

@@ -207,7 +207,7 @@ namespace SolreRio
 
             // Only one NF-e window is kept. An existing one is brought forward and restored
             // instead of opening a second one.
-            var win = System.Linq.Enumerable.OfType<ScraperNfeWindow>(Application.Current.Windows).FirstOrDefault();
+            var win = Application.Current.Windows.OfType<ScraperNfeWindow>().FirstOrDefault();
             if (win != null)
             {
                 win.Activate();
@@ -227,7 +227,7 @@ namespace SolreRio
                 return;
             }
             // The NFS-e window follows the same one-instance rule.
-            var win = System.Linq.Enumerable.OfType<ScraperNotasWindow>(Application.Current.Windows).FirstOrDefault();
+            var win = Application.Current.Windows.OfType<ScraperNotasWindow>().FirstOrDefault();
             if (win != null)
             {
                 win.Activate();
@@ -340,9 +340,9 @@ namespace SolreRio
                     if (escolhida != null)
                     {
                         // Fecha telas de trabalho dependentes da empresa atual se estiverem abertas
-                        System.Linq.Enumerable.OfType<ScraperNfeWindow>(Application.Current.Windows)
+                        Application.Current.Windows.OfType<ScraperNfeWindow>()
                             .FirstOrDefault()?.Close();
-                        System.Linq.Enumerable.OfType<ScraperNotasWindow>(Application.Current.Windows)
+                        Application.Current.Windows.OfType<ScraperNotasWindow>()
                             .FirstOrDefault()?.Close();
 
                         App.CurrentCompany = escolhida;

@@ -277,9 +277,7 @@ namespace SolreRio
                             txtStatus.Text = "Buscando empresas...";
                             
                             // Busca lista de empresas do escritório
-                            string cnpjParaEmpresas = cnpj;
-
-                            var resultadoDetalhadoEmpresas = await _authService.ObterEmpresasEscritorioDetalhadoAsync(cnpjParaEmpresas, token);
+                            var resultadoDetalhadoEmpresas = await _authService.ObterEmpresasEscritorioDetalhadoAsync(cnpj, token);
                             
                             if (resultadoDetalhadoEmpresas.StartsWith("OK:"))
                             {
@@ -310,7 +308,7 @@ namespace SolreRio
                                         _empresasEscritorio = empresas;
                                         
                                         string nomeEscritorio = response.User != null ? response.User.Name : "Escritório";
-                                        string cnpjEscritorio = response.User != null ? response.User.Cnpj : cnpjParaEmpresas;
+                                        string cnpjEscritorio = response.User != null ? response.User.Cnpj : cnpj;
 
                                         // Define as variáveis globais ANTES de abrir a janela,
                                         // caso o usuário seja redirecionado para o app principal.

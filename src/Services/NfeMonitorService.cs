@@ -962,8 +962,7 @@ namespace SolreRio.Services
                             }
 
                             // Determinar diretório baseado em Entrada ou Saída
-                            string folderType = tipo;
-                            string xmlDir = Path.Combine(baseDir, folderType, "XML");
+                            string xmlDir = Path.Combine(baseDir, tipo, "XML");
                             if (!Directory.Exists(xmlDir)) Directory.CreateDirectory(xmlDir);
 
                             string fileName = chave + ".xml";

@@ -98,23 +98,23 @@ namespace SolreRio
                 // Recupera o certificado original da coleção fresca desta janela, para garantir 
                 // acesso correto ao contexto do certificado (principalmente em Smartcards)
                var certInicial = selectedVm.Certificate;
-               X509Certificate2? certLimpio = null;
+               X509Certificate2? certLimpo = null;
 
                if (_store != null)
                {
                    var certs = _store.Certificates.Find(X509FindType.FindByThumbprint, certInicial.Thumbprint, false);
-                   if (certs.Count > 0) certLimpio = certs[0];
+                   if (certs.Count > 0) certLimpo = certs[0];
                }
 
                // Se não achou (algo muito raro), usa o original
-               if (certLimpio == null) certLimpio = certInicial;
+               if (certLimpo == null) certLimpo = certInicial;
 
                // VALIDAÇÃO CRÍTICA DE PIN/TOKEN
                // Tenta acessar a chave privada e forçar uma operação (assinatura de teste) para garantir que o PIN foi validado agora
                 bool autenticado = false;
                 try
                 {
-                    using (RSA? rsaSrc = certLimpio.GetRSAPrivateKey())
+                    using (RSA? rsaSrc = certLimpo.GetRSAPrivateKey())
                     {
                         if (rsaSrc != null)
                         {
@@ -140,7 +140,7 @@ namespace SolreRio
                 // Se chegou aqui, o PIN está validado
                 if (autenticado)
                 {
-                    this.SelectedCertificate = certLimpio;
+                    this.SelectedCertificate = certLimpo;
                     this.DialogResult = true;
                     this.Close();
                 }

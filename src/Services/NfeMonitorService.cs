@@ -670,18 +670,18 @@ namespace SolreRio.Services
                             string? cnpjClienteDoEvt = chaveEvt.Length == 44
                                 ? chaveEvt.Substring(6, 14)
                                 : "";
-                            string cnpjDono2 = cnpjsClientes.Contains(cnpjClienteDoEvt) ? cnpjClienteDoEvt : "";
+                            string cnpjDonoEvento = cnpjsClientes.Contains(cnpjClienteDoEvt) ? cnpjClienteDoEvt : "";
 
-                            if (!string.IsNullOrEmpty(cnpjDono2))
+                            if (!string.IsNullOrEmpty(cnpjDonoEvento))
                             {
-                                DatabaseService.Initialize(cnpjDono2);
+                                DatabaseService.Initialize(cnpjDonoEvento);
                                 // The event owner was taken from the emitter part of the key, so
                                 // this comparison is always true here and events are filed under
                                 // "Saída".
-                                string tipoEvento = !string.IsNullOrEmpty(cnpjClienteDoEvt) && cnpjClienteDoEvt.Equals(cnpjDono2, StringComparison.OrdinalIgnoreCase)
+                                string tipoEvento = !string.IsNullOrEmpty(cnpjClienteDoEvt) && cnpjClienteDoEvt.Equals(cnpjDonoEvento, StringComparison.OrdinalIgnoreCase)
                                     ? "Saída" : "Entrada";
                                 string baseDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                                    "Downloads_NFe", cnpjDono2 + sufixo, tipoEvento, "Eventos");
+                                    "Downloads_NFe", cnpjDonoEvento + sufixo, tipoEvento, "Eventos");
                                 if (!Directory.Exists(baseDir)) Directory.CreateDirectory(baseDir);
 
                                 // The NSU is part of the file name so that several events for the
@@ -689,7 +689,7 @@ namespace SolreRio.Services
                                 string xmlPath = Path.Combine(baseDir, chaveEvt + "_" + itemNsuStr + ".xml");
                                 await File.WriteAllTextAsync(xmlPath, decompressedXml, Encoding.UTF8);
 
-                                DatabaseService.SalvarNfeEvento(chaveEvt, itemNsu, tpEvento, xmlPath, ehCancEvt, cnpjDono2);
+                                DatabaseService.SalvarNfeEvento(chaveEvt, itemNsu, tpEvento, xmlPath, ehCancEvt, cnpjDonoEvento);
                             }
                         }
                     }
@@ -1187,16 +1187,16 @@ namespace SolreRio.Services
                                 await File.WriteAllTextAsync(xmlPath, xmlConteudo, Encoding.UTF8);
                                 xmlsBaixados++;
 
-                                decimal valorDouble = 0;
+                                decimal valorDecimal = 0;
                                 // The value arrives already formatted as currency by
                                 // ExtrairDadosXmlNfse. The "R$" symbol is stripped and the rest is
                                 // parsed with the current culture; a failed parse leaves 0.
-                                decimal.TryParse((valor ?? "0,00").Replace("R$", "").Trim(), System.Globalization.NumberStyles.Any, null, out valorDouble);
+                                decimal.TryParse((valor ?? "0,00").Replace("R$", "").Trim(), System.Globalization.NumberStyles.Any, null, out valorDecimal);
 
                                 // A note whose cancellation was stored earlier is saved directly
                                 // as "Cancelado".
                                 string status = (DatabaseService.ExisteChaveCancelada(dfe.ChaveAcesso ?? "", cnpj)) ? "Cancelado" : "Concluído";
-                                DatabaseService.SalvarNota(dfe.ChaveAcesso ?? "", cnpj, numero, dataEmissaoStr, prestadorCnpj, prestadorNome, tomadorCnpj, tomadorNome, valorDouble, tipoNota, status, xmlPath, "", dfe.NSU, notaSubstituida);
+                                DatabaseService.SalvarNota(dfe.ChaveAcesso ?? "", cnpj, numero, dataEmissaoStr, prestadorCnpj, prestadorNome, tomadorCnpj, tomadorNome, valorDecimal, tipoNota, status, xmlPath, "", dfe.NSU, notaSubstituida);
                             }
                             else if (isEvento)
                             {
@@ -1710,8 +1710,8 @@ namespace SolreRio.Services
                     // Tries the comma form as pt-BR first, then the invariant culture. A successful
                     // parse is reformatted with "C2" in the current culture; otherwise the raw text
                     // is kept.
-                    if (decimal.TryParse(v.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out decimal dblV) || decimal.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out dblV))
-                        valor = dblV.ToString("C2");
+                    if (decimal.TryParse(v.Replace(".", ","), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out decimal valorDecimal) || decimal.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out valorDecimal))
+                        valor = valorDecimal.ToString("C2");
                     else
                         valor = v;
                 }

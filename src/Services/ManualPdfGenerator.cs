@@ -87,7 +87,7 @@ public static class ManualPdfGenerator
                     });
 
                     // ──────────────────────────────────────────────
-                    // SUMÁRIO (CONTÉM TODOS OS 9 ITENS CORRETOS)
+                    // SUMÁRIO
                     // ──────────────────────────────────────────────
                     doc.Item().Border(1).BorderColor(Colors.Grey.Lighten1).Column(s =>
                     {

@@ -1396,7 +1396,7 @@ namespace SolreRio.Services
             }
             catch { }
             // An unmatched or missing state, or any exception, falls back to "35".
-            return "35"; // Fallback patrão SP
+            return "35"; // Fallback padrão SP
         }
 
         private static string RemoverAcentos(string texto)
